@@ -1,4 +1,5 @@
 using System;
+[assembly:System.Reflection.AssemblyVersion(InstallerIdentity.AssemblyVersion)]
 static class NativeSingleSetup {
  static void Need(bool b,string m){if(!b)throw new System.IO.IOException(m);} 
  static string Hash(System.IO.Stream s){using(var h=System.Security.Cryptography.SHA256.Create()){return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}}

@@ -237,7 +237,7 @@ internal static class NativeSetupHost
         }
         catch (Exception e)
         {
-            if (args.Length > 0 && (args[0] == "--register" || args[0] == "--install-silent" || args[0] == "--uninstall-keep" || (args[0] == "--remove-worker" && args.Length == 4 && args[3] == "quiet"))) Console.Error.WriteLine(e.Message);
+            if (args.Length > 0 && (args[0] == "--register" || args[0] == "--install-silent" || args[0] == "--verify-release" || args[0] == "--uninstall-keep" || (args[0] == "--remove-worker" && args.Length == 4 && args[3] == "quiet"))) Console.Error.WriteLine(e.Message);
             else MessageBox.Show(e.Message, "GarroNia Torrent", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
@@ -918,10 +918,43 @@ internal static class NativeSetupHost
 
     static int Maintenance(string[] args)
     {
-        Need(args.Length > 0, "Invalid maintenance operation");
         string root = Root(new string[] { }, 0);
         string self = Canon(Application.ExecutablePath);
+        string setup = Path.GetDirectoryName(self);
         string uninstaller = Path.Combine(root, UninstallerName);
+        if (args.Length == 0)
+        {
+            if (!Same(self, Path.Combine(root, "GarroNia Torrent.exe"))) Install(setup, root);
+            return Launch(root, false);
+        }
+        if (args[0] == "--install-silent" || args[0] == "--verify-release")
+        {
+            Need(args.Length == 1, "Invalid setup arguments");
+            if (args[0] == "--install-silent") Install(setup, root);
+            else VerifyPayload(Path.Combine(setup, "payload"), VerifyIndex(Path.Combine(setup, "release-manifest.txt"), Path.Combine(setup, "release-manifest.sig")));
+            return 0;
+        }
+        if (args[0] == "--startup-tray" || args[0] == "--native-desktop-health" || args[0] == "--native-tray-health")
+        {
+            Need(args.Length == 1, "Invalid launch arguments");
+            return Launch(root, args[0] == "--native-desktop-health", args[0] == "--startup-tray", args[0] == "--native-tray-health");
+        }
+        if (args[0] == "--check-update" || args[0] == "--apply-update" || args[0] == "--rollback-update")
+        {
+            Need(args.Length == 1, "Invalid update arguments");
+            if (args[0] == "--check-update") CheckUpdate(root, null);
+            else if (args[0] == "--apply-update") ApplyUpdate(root);
+            else RollbackUpdate(root);
+            return 0;
+        }
+        if (args[0] == "--menu-shortcut" || args[0] == "--startup-shortcut")
+        {
+            Need(args.Length == 2 && (args[1] == "on" || args[1] == "off" || args[1] == "status"), "Invalid shortcut arguments");
+            bool startup = args[0] == "--startup-shortcut";
+            if (args[1] == "status") Console.WriteLine(ShortcutStatus(root, startup) ? "on" : "off");
+            else SetShortcut(root, startup, args[1] == "on");
+            return 0;
+        }
         if (args[0] == "--register")
         {
             Need(args.Length == 1, "Invalid registration arguments");
