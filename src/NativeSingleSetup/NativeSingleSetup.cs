@@ -32,7 +32,7 @@ static class NativeSingleSetup {
       o.Flush(true);
      }
     }
-    Need(files==129,"Ficheiros do pacote em falta.");
+    Need(files==InstallerIdentity.Files,"Ficheiros do pacote em falta.");
    }
   }
   Need(HashFile(System.IO.Path.Combine(target,"GarroNia Torrent Setup.exe"))==InstallerIdentity.SetupSha256,"Instalador interno invalido.");
