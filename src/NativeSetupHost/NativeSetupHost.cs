@@ -843,7 +843,7 @@ internal static class NativeSetupHost
         Need(!AliveUnder(root), "Feche o GarroNia Torrent pela bandeja: Parar motor e sair.");
         RequireCleanState(root);
         string installed = BaseVersion(root);
-        Release active = LoadRelease(root, installed);
+        Release installedRelease = LoadRelease(root, installed);
         Release selected = LoadRelease(root, Active(root).Current);
         string parent = Path.GetDirectoryName(root);
         string final = Path.Combine(parent, "Torrent-Uninstalled-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -899,8 +899,8 @@ internal static class NativeSetupHost
         {
             Console.Error.WriteLine(e.Message);
         }
-        RemoveVerifiedTree(final, final, active.Entries, "app");
-        RemoveVerifiedTree(final, final, active.Entries, "runtime");
+        RemoveVerifiedTree(final, final, installedRelease.Entries, "app");
+        RemoveVerifiedTree(final, final, installedRelease.Entries, "runtime");
         foreach (string file in new[] { "GarroNia Torrent.exe", UninstallerName, "native-update.lock", "active-release.txt", "pending-release.txt", "rejected-release.txt", "native-update-status.json", "installed-manifest.txt", "installed-manifest.sig" }) DeleteOrdinary(Path.Combine(final, file));
         if (!keep)
         {
